@@ -1,0 +1,7 @@
+using System.Windows;
+
+namespace IRCapture;
+
+public partial class App : Application
+{
+}
