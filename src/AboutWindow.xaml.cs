@@ -56,5 +56,8 @@ public partial class AboutWindow : Window
     {
         ClearBtn.IsEnabled = !string.IsNullOrWhiteSpace(S.LicenseKey);
         StatusText.Text = LicenseManager.IsLicensed ? "Licensed version" : "Free version";
+        // The most recent validation's or removal's message follows on its own line, as it came:
+        // "Free version" then "License removed.".
+        if (LicenseManager.LastMessage.Length > 0) StatusText.Text += "\n" + LicenseManager.LastMessage;
     }
 }
