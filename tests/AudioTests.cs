@@ -80,6 +80,7 @@ public class AudioTests
         Assert.Equal(sweep.Max(Math.Abs) / 10, rec.MaxPeaks[1], 5);
         Assert.Equal(rec.MaxPeaks, rec.TakePeaks());
         Assert.Equal(new float[2], rec.TakePeaks());
+        // Taking the meter's peaks leaves the run's peaks for the report.
         Assert.Equal(sweep.Max(Math.Abs) / 2, rec.MaxPeaks[0], 5);
     }
 
