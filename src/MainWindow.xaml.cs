@@ -26,6 +26,9 @@ namespace IRCapture
             InitializeComponent();
             Title = "Drarirel IR Capture - build 12"; Language = System.Windows.Markup.XmlLanguage.GetLanguage(System.Globalization.CultureInfo.CurrentCulture.IetfLanguageTag);
             S = AppSettings.Load();
+            // Set before RefreshDrivers fills the channel combos, so a licensed user's saved 4
+            // outputs are offered and kept rather than clamped to the free version's 1.
+            LicenseManager.S = S;
             // Each element starts at the first value of its list, whatever Current was saved.
             foreach (var n in S.Elements) { var v = Util.Split(n.Values); if (v.Length > 0) n.Current = v[0]; }
             LevelBox.ItemsSource = new[] { 0, -3, -6, -12, -18, -24 };
@@ -45,7 +48,7 @@ namespace IRCapture
             Root.DataContext = S;
             RefreshDrivers();
             timer.Tick += (_, _) => UpdateStatus(); timer.Start();
-            LicenseManager.S = S; LicenseManager.Changed += ApplyLicenseUi; ApplyLicenseUi();
+            LicenseManager.Changed += ApplyLicenseUi; ApplyLicenseUi();
             // Polls every 60 s; the UI is rebuilt only when the licensed state has flipped.
             licTimer.Tick += async (_, _) => { await LicenseManager.AutoCheckAsync(); if (LicenseManager.IsLicensed != uiLicensed) ApplyLicenseUi(); };
             licTimer.Start();
