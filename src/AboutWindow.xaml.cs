@@ -11,7 +11,7 @@ public partial class AboutWindow : Window
     {
         InitializeComponent();
         S = s;
-        VersionText.Text = "Build 12";
+        VersionText.Text = $"Build {BuildInfo.Number}";
         KeyBox.Text = s.LicenseKey ?? "";
         RefreshStatus();
         LicenseManager.Changed += RefreshStatus;

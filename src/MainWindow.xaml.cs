@@ -24,7 +24,7 @@ namespace IRCapture
         public MainWindow()
         {
             InitializeComponent();
-            Title = "Drarirel IR Capture - build 12"; Language = System.Windows.Markup.XmlLanguage.GetLanguage(System.Globalization.CultureInfo.CurrentCulture.IetfLanguageTag);
+            Title = $"Drarirel IR Capture - build {BuildInfo.Number}"; Language = System.Windows.Markup.XmlLanguage.GetLanguage(System.Globalization.CultureInfo.CurrentCulture.IetfLanguageTag);
             S = AppSettings.Load();
             // Set before RefreshDrivers fills the channel combos, so a licensed user's saved 4
             // outputs are offered and kept rather than clamped to the free version's 1.
