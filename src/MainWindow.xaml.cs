@@ -283,9 +283,10 @@ namespace IRCapture
                 // 0.5 s (504000), free adds a fixed 5 s (720000), licensed adds MaxTailSeconds,
                 // and an ignored tail adds 600 s.
                 int maxFrames = extended ? sweep.Length + 600 * curRate : sweep.Length + (int)((test ? 0.5 : LicenseManager.IsLicensed ? S.MaxTailSeconds : 5.0) * curRate);
-                // Outside the extended mode this is simply maxFrames; in it, 30 s past the sweep.
-                int deadSlack = extended ? sweep.Length + 30 * curRate : maxFrames;
-                rec = new Recorder(S.RecordChannels, sweep.Length, curRate, S.StopThresholdDb, maxFrames, deadSlack);
+                // The lists' starting capacity: outside the extended mode simply maxFrames; in it,
+                // 30 s past the sweep.
+                int capacity = extended ? sweep.Length + 30 * curRate : maxFrames;
+                rec = new Recorder(S.RecordChannels, sweep.Length, curRate, S.StopThresholdDb, maxFrames, capacity);
                 asio = new AsioOut(S.Driver)
                 {
                     ChannelOffset = S.FirstOutput - 1,
@@ -319,10 +320,10 @@ namespace IRCapture
                 int irLen = rec.Frames - sweep.Length;
                 if (irLen < 64) throw new Exception("Recording too short to contain an impulse response.");
                 StatusText.Text = "Processing...";
-                var r = rec; var st = S; var nd = ParseNorm(S.NormaliseTo);
+                var r = rec; var nd = ParseNorm(S.NormaliseTo);
                 // The deconvolution and finishing run off the UI thread, so the timers keep
                 // ticking meanwhile.
-                var outs = await Task.Run(() => Dsp.Finish(Dsp.Deconvolve(sweep, r.Ch, irLen), st.TrimStart, st.TrimStartDb, st.FadeOutMs, nd, curRate));
+                var outs = await Task.Run(() => Dsp.Finish(Dsp.Deconvolve(sweep, r.Ch, irLen), S.TrimStart, S.TrimStartDb, S.FadeOutMs, nd, curRate));
                 Directory.CreateDirectory(S.OutputDir);
                 // The name is built after processing and before Advance, so the file gets the
                 // element values shown when Capture was pressed.
@@ -353,7 +354,7 @@ namespace IRCapture
             var r = rec; var so = src;
             bool active = r != null && !r.Finished;
             var peaks = active ? r!.TakePeaks() : null;
-            double outDb = active && so != null ? ToDb(so!.TakePeak()) : -120;
+            double outDb = active && so != null ? ToDb(so.TakePeak()) : -120;
             foreach (var m in outMeters) m.Push(outDb);
             for (int i = 0; i < inMeters.Count; i++)
                 inMeters[i].Push(peaks != null && i < peaks.Length ? ToDb(peaks[i]) : -120);
