@@ -45,7 +45,7 @@ public class LedMeter : FrameworkElement
         double w = ActualWidth, h = ActualHeight;
         // 96 columns, each split into two half-segments, give 192 steps of 0.5 dB over -96..0. s
         // is the column pitch from the width less 114, and u is each half's width, at least 0.5.
-        double s = (w - 114) / 96, u = Math.Max(0.5, (s - SubGap) / 2), n = (MaxDb - MinDb) / Segs / 2;
+        double s = (w - 114) / Segs, u = Math.Max(0.5, (s - SubGap) / 2), n = (MaxDb - MinDb) / Segs / 2;
         int res = Segs * 2;
         dc.DrawRectangle(Back, null, new Rect(0, 0, w, h));
         // Index of the hold segment, capped at the top; -1 when the hold is at or below the floor.

@@ -107,7 +107,7 @@ public static class LicenseService
             {
                 // Keys are matched case-insensitively. Only the first string message is kept, but
                 // every later boolean or status field still counts.
-                foreach (JsonProperty p in doc.RootElement.EnumerateObject())
+                foreach (JsonProperty p in root.EnumerateObject())
                 {
                     string name = p.Name.ToLowerInvariant();
                     JsonElement v = p.Value;
